@@ -89,10 +89,18 @@ namespace Minecraft_Cacher
                 cacheTimeStamp = now.Year + "-" + now.Month + "-" + now.Day + "-" + now.Hour + "-" + now.Minute + "-" + now.Second;
                 string logPath = CacheDirectory + @"\log " + cacheTimeStamp + ".txt";
                 
+                Directory.CreateDirectory(CacheDirectory);
                 log = new DataLog(logPath);
 
                 WasCancelled = false;
                 
+                //report delegates on the caller's thread, before the work begins
+                if (DidBeginCaching != null)
+                {
+                    DidBeginCachingArgs args = new DidBeginCachingArgs();
+                    DidBeginCaching(this, args);
+                }
+
                 backgroundWorker.RunWorkerAsync();
             }
         }
@@ -127,16 +135,8 @@ namespace Minecraft_Cacher
         //background worker
         private void backgroundWorker_DoWork(object sender, DoWorkEventArgs e)
         {
-            // Set on the worker thread. Cache sets nothing before RunWorkerAsync, so it stays
-            // false until the work begins.
+            // Set on the worker thread, so it stays false until the work begins.
             IsCaching = true;
-            
-            //report delegates
-            if (DidBeginCaching != null)
-            {
-                DidBeginCachingArgs args = new DidBeginCachingArgs();
-                DidBeginCaching(this, args);
-            }
 
             //get version manifest
             string versionManifestFilePath = CreateDownloadPathFromURL(VersionManifestURL);
@@ -161,10 +161,10 @@ namespace Minecraft_Cacher
                     
             string versionManifestRenamedFilePath = CreateDownloadPathFromURL(VersionManifestURL);
             // The timestamp goes before the last dot, so "name.json" becomes "name <stamp>.json".
-            // The path is only reported here.
             versionManifestRenamedFilePath = versionManifestRenamedFilePath.Insert(versionManifestRenamedFilePath.LastIndexOf(".")," " + cacheTimeStamp);
 
             ReportProgress("Saving version manifest to \"" + versionManifestRenamedFilePath + "\"");
+            File.WriteAllText(versionManifestRenamedFilePath, versionManifestData);
             
             versionManifestDictionary = DeserializeJSON(versionManifestData);
             
@@ -190,11 +190,17 @@ namespace Minecraft_Cacher
         }
 
         /// <summary>
-        /// IsCaching is cleared before the finish event, so handlers see the cacher as idle.
+        /// IsCaching is cleared before the finish event, so handlers see the cacher as idle. The
+        /// log is closed here, after every progress message has reached it.
         /// </summary>
         private void backgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             IsCaching = false;
+            log.Dispose();
+
+            // A worker that threw ended the run with errors.
+            if (e.Error != null)
+                DidEncounterErrors = true;
 
             //report delegates
             if (DidFinishCaching != null)
@@ -940,12 +946,10 @@ namespace Minecraft_Cacher
             }
             catch (Exception ex)
             {
-                // Any exception outside the per-version catch ends the rest of the run. The log is
-                // still disposed after it.
+                // Any exception outside the per-version catch ends the rest of the run with errors.
+                DidEncounterErrors = true;
                 MessageBox.Show("Error caching Minecraft: " + ex.Message + System.Environment.NewLine + ex.InnerException, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
-
-            log.Dispose();
         }
         
         private string CreateDownloadPathFromURL(string url)
@@ -955,7 +959,7 @@ namespace Minecraft_Cacher
 
             // The base path ends in a separator so a sibling folder such as "C:\cache2" does not
             // pass as being inside "C:\cache". The compare ignores case, as Windows paths do.
-            string basePath = Path.GetFullPath(CacheDirectory).TrimEnd('\\', '/') + @"\";
+            string basePath = Path.GetFullPath(CacheDirectory).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             // A URL whose path uses ".." to climb above the cache folder is refused here, before
             // any file is created or written.
             if (!Path.GetFullPath(fullURLPath).StartsWith(basePath, StringComparison.OrdinalIgnoreCase))

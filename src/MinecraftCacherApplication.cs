@@ -243,21 +243,23 @@ namespace Minecraft_Cacher
             notifyIcon.Icon = Properties.Resources.ingot_iron_16;
             contextMenuItemCacheNow.Text = "Cache Now";
 
-            // When IsShowNotification is false, none of the branches below run, so the new hash is
-            // neither promoted nor saved and the same manifest change is detected again on the
-            // next check.
-            if (minecraftCacher.IsShowNotification)
+            // The hash is promoted to "last seen" and persisted only when a run finishes
+            // uncancelled and without errors, reported or quiet, so a failed or cancelled run is
+            // retried on the next check.
+            if (minecraftCacher.WasCancelled == false && minecraftCacher.DidEncounterErrors == false)
+            {
+                minecraftLastVersionManifestHash = minecraftLatestVersionManifestHash;
+                SaveSettings();
+            }
+
+            // Only runs started from the menu report their result.
+            if (ShowResult)
             {
                 if (minecraftCacher.WasCancelled == false)
                 {
                     if (minecraftCacher.DidEncounterErrors == false)
                     {
                         ShowPopup("Cache Successful", "The cache process completed successfully.", 1);
-                        // The hash is promoted to "last seen" and persisted only when a run
-                        // finishes uncancelled and without errors, so a failed or cancelled run is
-                        // retried on the next check.
-                        minecraftLastVersionManifestHash = minecraftLatestVersionManifestHash;
-                        SaveSettings();
                     }
                     else
                     {
