@@ -15,6 +15,8 @@ done
 if [ ! -f "$dir/cert.pem" ]; then
     openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj /CN=launchermeta.mojang.com \
         -addext subjectAltName=DNS:launchermeta.mojang.com -keyout "$dir/key.pem" -out "$dir/cert.pem" 2>/dev/null
+    # cert-sync takes two passes to replace a certificate of the same name that it trusted before.
+    cert-sync --quiet --user "$dir/cert.pem"
     cert-sync --quiet --user "$dir/cert.pem"
 fi
 
