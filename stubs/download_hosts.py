@@ -45,8 +45,9 @@ def serve(root, cert, key):
 
 
 def sample(root):
-    """Writes each file at the host and path of its URL and returns {url, size, sha1} for it."""
+    """Writes two versions, their assets and a Java runtime, every url, size and sha1 real."""
     def put(url, data):
+        """Writes data at the host and path of url and returns {url, size, sha1} for it."""
         if isinstance(data, str):
             data = data.encode()
         name = os.path.join(root, url.split("://", 1)[1])
@@ -90,9 +91,10 @@ def sample(root):
         json.dumps({"latest": {"release": "1.1", "snapshot": "1.1"}, "versions": versions}, indent=2))
 
     raw = b"#!/bin/sh\necho sample java runtime\n"
+    objects = "https://%s/v1/objects/%s/" % (META, hashlib.sha1(raw).hexdigest())
     files = {"bin": {"type": "directory"}, "bin/java": {"type": "file", "executable": True, "downloads": {
-        "raw": put("https://%s/v1/objects/%s/java" % (META, hashlib.sha1(raw).hexdigest()), raw),
-        "lzma": put("https://%s/v1/objects/%s/java.lzma" % (META, hashlib.sha1(raw).hexdigest()), lzma.compress(raw, lzma.FORMAT_ALONE)),
+        "raw": put(objects + "java", raw),
+        "lzma": put(objects + "java.lzma", lzma.compress(raw, lzma.FORMAT_ALONE)),
     }}}
     manifest = put("https://%s/v1/packages/runtime/manifest.json" % META, json.dumps({"files": files}))
     put("https://%s%s" % (META, JAVA_INDEX), json.dumps({"linux": {"java-runtime-alpha": [
