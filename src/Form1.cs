@@ -100,7 +100,8 @@ namespace Minecraft_Cacher
             }
 
             cacherApplication.minecraftCacheDirectory = path;
-            cacherApplication.minecraftCacher.CacheDirectory = path;
+            if (cacherApplication.minecraftCacher != null)
+                cacherApplication.minecraftCacher.CacheDirectory = path;
             cacherApplication.SaveSettings();
             Hide();
         }

@@ -32,7 +32,7 @@ namespace Minecraft_Cacher
         public long downloadBytesCurrent = 0;
         public long cachedBytesConfirmed = 0;
         
-        public string VersionManifestURL = "http://launchermeta.mojang.com/mc/game/version_manifest_v2.json";
+        public string VersionManifestURL = "https://launchermeta.mojang.com/mc/game/version_manifest_v2.json";
         public string JavaManifestURL = "https://launchermeta.mojang.com/v1/products/java-runtime/2ec0cc96c44e5a76b9c8b7c39df7210883d12871/all.json";
 
         public Dictionary<string, object> versionManifestDictionary;
@@ -929,6 +929,16 @@ namespace Minecraft_Cacher
                     {
                         ReportProgress("Downloading '" + url + "'...");
                         fileDownloader.Download(url, path);
+
+                        // A download that does not match its SHA-1 is not kept, and the run ends
+                        // with errors.
+                        if (!CompareFileHash(path, hash))
+                        {
+                            File.Delete(path);
+                            ReportProgress("ERROR: '" + url + "' does not match its SHA-1 " + hash);
+                            DidEncounterErrors = true;
+                            continue;
+                        }
 
                         downloadBytesCurrent += longSize;
 

@@ -23,7 +23,7 @@ namespace Minecraft_Cacher
 
         public RegistryKeyEditor registryKeyEditor;
         public MinecraftCacher minecraftCacher;
-        public string minecraftVersionManifestURL = "http://launchermeta.mojang.com/mc/game/version_manifest_v2.json";
+        public string minecraftVersionManifestURL = "https://launchermeta.mojang.com/mc/game/version_manifest_v2.json";
         public string minecraftJavaManifestURL = "https://launchermeta.mojang.com/v1/products/java-runtime/2ec0cc96c44e5a76b9c8b7c39df7210883d12871/all.json";
         public string minecraftCacheDirectory = "";
         private string minecraftLastVersionManifestHash = "";
@@ -88,7 +88,7 @@ namespace Minecraft_Cacher
             catch (Exception e)
             {
                 // If the cacher cannot be built, minecraftCacher stays null, and the update check
-                // and menu handlers that read IsCaching will then throw.
+                // and the menu items that start or stop a run do nothing.
                 ShowPopup("Fatal Exception Occurred", e.Message, -1);
             }
 
@@ -142,17 +142,16 @@ namespace Minecraft_Cacher
                 // different hash and starts a full cache run.
                 if (hash != minecraftLastVersionManifestHash)
                 {
-                    minecraftLatestVersionManifestHash = hash;
-
                     if (displayResult)
                     {
                         ShowPopup("New Resources Detected", "The cache process will now download the new resources.", 1);
                     }
 
-                    // A change seen while a run is already going only updates the pending hash;
-                    // that run's success will then record the newer hash.
+                    // A change seen while a run is already going is left to the next check, so
+                    // that run's success records only the hash of the manifest it cached.
                     if (minecraftCacher.IsCaching == false)
                     {
+                        minecraftLatestVersionManifestHash = hash;
                         // ShowResult follows the caller, so timer-driven runs stay quiet while
                         // menu-driven runs report.
                         ShowResult = displayResult;
@@ -167,8 +166,12 @@ namespace Minecraft_Cacher
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                if (displayResult)
+                {
+                    ShowPopup("Update Check Failed", e.Message, -1);
+                }
             }
         }
 
@@ -182,6 +185,8 @@ namespace Minecraft_Cacher
 
         private void contextMenuItemCheckForUpdates_Click(object sender, EventArgs e)
         {
+            if (minecraftCacher == null)
+                return;
             if (minecraftCacher.IsCaching == false)
             {
                 CheckForUpdates(true);
@@ -194,6 +199,8 @@ namespace Minecraft_Cacher
 
         private void contextMenuItemCacheNow_Click(object sender, EventArgs e)
         {
+            if (minecraftCacher == null)
+                return;
             if (minecraftCacher.IsCaching == false)
             {
                 // A manual run always reports, and while a run is active the same menu item

@@ -19,9 +19,8 @@ namespace Minecraft_Cacher
             {
                 if (ApplicationKey != null)
                 {
-                    // A value stored with a non-string kind makes this cast throw, which is
-                    // returned as the exception.
-                    string KeyValue = (string)ApplicationKey.GetValue(KeyName);
+                    // A stored value is returned as the registry holds it, whatever its kind.
+                    object KeyValue = ApplicationKey.GetValue(KeyName);
                     if (KeyValue != null)
                     {
                         return KeyValue;
@@ -33,7 +32,7 @@ namespace Minecraft_Cacher
                         return DefaultValue;
                     }
                 }
-                // Callers get false, the stored string, the default, or an Exception, so check the
+                // Callers get false, the stored value, the default, or an Exception, so check the
                 // returned type.
                 return false;
             }

@@ -12,7 +12,7 @@ namespace Minecraft_Cacher
             SHA1Managed sha1 = new SHA1Managed();
 
             // Convert string to byte array
-            byte[] IS1Bytes = System.Text.Encoding.ASCII.GetBytes(InputString);
+            byte[] IS1Bytes = System.Text.Encoding.UTF8.GetBytes(InputString);
 
             byte[] IS1Hash = sha1.ComputeHash(IS1Bytes);
 
@@ -31,7 +31,7 @@ namespace Minecraft_Cacher
         {
             // FileMode.Open throws if the file is missing; if hashing throws, the file handle
             // stays open.
-            FileStream FilePointer = new FileStream(FilePath, FileMode.Open);
+            FileStream FilePointer = new FileStream(FilePath, FileMode.Open, FileAccess.Read);
             BufferedStream BufferedStream = new BufferedStream(FilePointer);
 
             SHA1Managed sha1 = new SHA1Managed();

@@ -57,7 +57,7 @@ namespace Minecraft_Cacher.Tests
 
         static string Hash(string manifest)
         {
-            return Downloads.Sha1(Encoding.ASCII.GetBytes(manifest)).ToUpper();
+            return Downloads.Sha1(Encoding.UTF8.GetBytes(manifest)).ToUpper();
         }
 
         [Fact]
@@ -156,6 +156,21 @@ namespace Minecraft_Cacher.Tests
                     Assert.Single(Directory.GetFiles(app.minecraftCacher.CacheDirectory, "log *.txt"));
                 }
             });
+        }
+
+        [Fact]
+        public void ASettingOfAnotherKindReadsBackAsStored()
+        {
+            RegistryKeyEditor editor = new RegistryKeyEditor(Registry.CurrentUser, "Software\\NorbeFen\\MinecraftCacherTests");
+            try
+            {
+                Assert.Equal("5", editor.ReadKey("Count", RegistryValueKind.DWord, "5"));
+                Assert.Equal(5, editor.ReadKey("Count", RegistryValueKind.DWord, "5"));
+            }
+            finally
+            {
+                Registry.CurrentUser.DeleteSubKeyTree("Software\\NorbeFen\\MinecraftCacherTests");
+            }
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using Xunit;
 
 namespace Minecraft_Cacher.Tests
@@ -72,6 +73,30 @@ namespace Minecraft_Cacher.Tests
                 Assert.Equal("client b", File.ReadAllText(changed));
                 Assert.Equal("server b", File.ReadAllText(sample.CachePath(sample.Hosts.BaseUrl + "b/server.jar")));
             }
+        }
+
+        [Fact]
+        public void ADownloadThatDoesNotMatchItsSha1IsAnErrorAndIsNotKept()
+        {
+            using (Sample sample = new Sample())
+            {
+                sample.Hosts.Files["b/log.xml"] = Encoding.UTF8.GetBytes("<changed on the way/>");
+
+                MinecraftCacher cacher = Cache(sample, (c, message) => { });
+
+                Assert.True(cacher.DidEncounterErrors);
+                Assert.False(File.Exists(sample.CachePath(sample.Hosts.BaseUrl + "b/log.xml")));
+            }
+        }
+
+        [Fact]
+        public void HashesAFileThatAnotherReaderHoldsOpen()
+        {
+            string path = Path.GetTempFileName();
+            File.WriteAllText(path, "held");
+            using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+                Assert.Equal(Downloads.Sha1(Encoding.UTF8.GetBytes("held")).ToUpper(), new SHA1Hash().HashFile(path));
+            File.Delete(path);
         }
 
         [Fact]
