@@ -12,19 +12,19 @@ namespace Minecraft_Cacher
             SHA1Managed sha1 = new SHA1Managed();
 
             // Convert string to byte array
-            byte[] IS1Bytes = System.Text.Encoding.UTF8.GetBytes(InputString);
+            byte[] InputBytes = System.Text.Encoding.UTF8.GetBytes(InputString);
 
-            byte[] IS1Hash = sha1.ComputeHash(IS1Bytes);
+            byte[] InputHash = sha1.ComputeHash(InputBytes);
 
-            StringBuilder SHA128 = new StringBuilder(2 * IS1Hash.Length);
+            StringBuilder HexBuilder = new StringBuilder(2 * InputHash.Length);
 
-            foreach (byte B in IS1Hash)
+            foreach (byte B in InputHash)
             {
                 // Each byte gives two uppercase hex digits; a 20-byte SHA-1 gives 40 characters.
-                SHA128.AppendFormat("{0:X2}", B);
+                HexBuilder.AppendFormat("{0:X2}", B);
             }
 
-            return SHA128.ToString();
+            return HexBuilder.ToString();
         }
 
         public string HashFile(string FilePath)
@@ -38,15 +38,15 @@ namespace Minecraft_Cacher
 
             byte[] FileHash = sha1.ComputeHash(BufferedStream);
 
-            StringBuilder SHA128 = new StringBuilder(2 * FileHash.Length);
+            StringBuilder HexBuilder = new StringBuilder(2 * FileHash.Length);
 
             foreach (byte B in FileHash)
             {
-                SHA128.AppendFormat("{0:X2}", B);
+                HexBuilder.AppendFormat("{0:X2}", B);
             }
 
             FilePointer.Close();
-            return SHA128.ToString();
+            return HexBuilder.ToString();
         }
     }
 }
