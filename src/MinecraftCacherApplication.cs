@@ -47,7 +47,7 @@ namespace Minecraft_Cacher
             contextMenuItemSettings.Click += new EventHandler(contextMenuItemSettings_Click);
             contextMenuItemExit = new System.Windows.Forms.MenuItem();
             contextMenuItemExit.Text = "E&xit";
-            contextMenuItemExit.Click += new EventHandler(contextMenuItemClose_Click);
+            contextMenuItemExit.Click += new EventHandler(contextMenuItemExit_Click);
 
             contextMenu.MenuItems.Add(contextMenuItemCheckForUpdates);
             contextMenu.MenuItems.Add(contextMenuItemCacheNow);
@@ -63,12 +63,8 @@ namespace Minecraft_Cacher
             notifyIcon.DoubleClick += new EventHandler(notifyIcon_DoubleClick);
 
             updateTimer = new System.Windows.Forms.Timer();
-            // Builds 1000 ms * 60 * 10 = 600000 ms, so the timer fires every ten minutes despite
-            // the variable name.
-            int oneMinute = 1000;
-            oneMinute = oneMinute * 60;
-            oneMinute = oneMinute * 10;
-            updateTimer.Interval = oneMinute;
+            // 1000 ms * 60 * 10 = 600000 ms, so the timer fires every ten minutes.
+            updateTimer.Interval = 1000 * 60 * 10;
             updateTimer.Tick += new System.EventHandler(updateTimer_Tick);
             updateTimer.Start();
 
@@ -223,7 +219,7 @@ namespace Minecraft_Cacher
             }
         }
 
-        private void contextMenuItemClose_Click(object sender, EventArgs e)
+        private void contextMenuItemExit_Click(object sender, EventArgs e)
         {
             notifyIcon.Visible = false;
             // Hides the icon first so it does not linger in the tray after the process exits.
