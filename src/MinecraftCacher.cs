@@ -232,12 +232,12 @@ namespace Minecraft_Cacher
 
         private bool CompareFileHash(string filePath, string comparatorHash)
         {
-            SHA1Hash sHA1Hash = new SHA1Hash();
+            SHA1Hash sha1Hash = new SHA1Hash();
 
             // Only the given hash is upper-cased, and the compare is exact, so a match depends on
             // HashFile returning upper-case hex.
             string inputHash = comparatorHash.ToUpper();
-            string fileHash = sHA1Hash.HashFile(filePath);
+            string fileHash = sha1Hash.HashFile(filePath);
 
             if (fileHash == inputHash)
                 return true;
@@ -527,8 +527,8 @@ namespace Minecraft_Cacher
 
                                                 if (classifiersObject.ContainsKey("natives-macos-arm64"))
                                                 {
-                                                    JObject nativesMacosObject = (JObject)classifiersObject["natives-macos-arm64"];
-                                                    bool parsed = ParseDownloadItem(nativesMacosObject);
+                                                    JObject nativesMacosArm64Object = (JObject)classifiersObject["natives-macos-arm64"];
+                                                    bool parsed = ParseDownloadItem(nativesMacosArm64Object);
                                                     if (!parsed)
                                                     {
                                                         ReportProgress("Failed to parse libraries->[" + j + "]->downloads->classifiers->natives-macos-arm64");
@@ -641,17 +641,17 @@ namespace Minecraft_Cacher
                                     Dictionary<string, Object> assetIndexJsonDictionary = DeserializeJSON(assetFileContents);
                                     if (assetIndexJsonDictionary.ContainsKey("objects"))
                                     {
-                                        JObject assetIndexObjectObject = (JObject)assetIndexJsonDictionary["objects"];
+                                        JObject assetIndexObjects = (JObject)assetIndexJsonDictionary["objects"];
                                         
                                         // These are declared outside the loop, so their values
                                         // carry over between assets. An entry without "hash" or
                                         // "size" reuses the previous entry's value, and with a
                                         // repeated hash AddDownloadItem adds nothing.
-                                        string url2 = "";
+                                        string assetURL = "";
                                         long size = 0;
                                         string hash = "";
 
-                                        foreach (KeyValuePair<string, JToken> asset in assetIndexObjectObject)
+                                        foreach (KeyValuePair<string, JToken> asset in assetIndexObjects)
                                         {
                                             //return to main and exit if cancellation pending
                                             if (backgroundWorker.CancellationPending)
@@ -664,19 +664,19 @@ namespace Minecraft_Cacher
                                             }
                                             
                                             //get value
-                                            JObject value1 = (JObject)asset.Value;
+                                            JObject assetObject = (JObject)asset.Value;
 
                                             //get asset hash and download url
-                                            if (value1.ContainsKey("hash"))
+                                            if (assetObject.ContainsKey("hash"))
                                             {
-                                                hash = (string)value1["hash"];
+                                                hash = (string)assetObject["hash"];
                                                 // Asset URLs are built from the hash, with its first
                                                 // two characters as the folder. A hash shorter than
                                                 // two characters makes Substring throw, and the
                                                 // per-version catch reports it.
                                                 string hashFolder = hash.Substring(0,2);
 
-                                                url2 = @"http://resources.download.minecraft.net/" + hashFolder + @"/" + hash;
+                                                assetURL = @"http://resources.download.minecraft.net/" + hashFolder + @"/" + hash;
                                             }
                                             else
                                             {
@@ -684,12 +684,12 @@ namespace Minecraft_Cacher
                                                 DidEncounterErrors = true;
                                             }
 
-                                            if (value1.ContainsKey("size"))
+                                            if (assetObject.ContainsKey("size"))
                                             {
-                                                size = (long)value1["size"];
+                                                size = (long)assetObject["size"];
                                             }
 
-                                            AddDownloadItem(url2, size, hash);
+                                            AddDownloadItem(assetURL, size, hash);
                                         }
                                     }
                                 }
@@ -728,8 +728,8 @@ namespace Minecraft_Cacher
 
                 //download and read the java runtime index
                 ReportProgress("Downloading Java Runtime index...");
-                string versionData3 = fileDownloader.Download(JavaManifestURL);
-                Dictionary<string, object> javaRuntimeIndexDownload = DeserializeJSON(versionData3);
+                string javaRuntimeIndexData = fileDownloader.Download(JavaManifestURL);
+                Dictionary<string, object> javaRuntimeIndexDownload = DeserializeJSON(javaRuntimeIndexData);
 
                 List<string> runtimeKeys = new List<string>();
                 runtimeKeys.Add("linux");
@@ -804,11 +804,11 @@ namespace Minecraft_Cacher
                                                 foreach (var item in downloadFilesObject)
                                                 {
                                                     string keyName = item.Key;
-                                                    JObject downloadItem1 = (JObject)item.Value;
+                                                    JObject runtimeFileObject = (JObject)item.Value;
 
-                                                    if (downloadItem1.ContainsKey("downloads"))
+                                                    if (runtimeFileObject.ContainsKey("downloads"))
                                                     {
-                                                        JObject downloadObject = (JObject)downloadItem1["downloads"];
+                                                        JObject downloadObject = (JObject)runtimeFileObject["downloads"];
 
                                                         if (downloadObject.ContainsKey("lzma"))
                                                         {
@@ -909,11 +909,11 @@ namespace Minecraft_Cacher
                     bool isHashMatch = false;
                     // An existing file with a matching hash is kept. A missing file, or one that
                     // does not match, is downloaded again over the old one.
-                    if (File.Exists(path))//true
+                    if (File.Exists(path))
                     {
                         isHashMatch = CompareFileHash(path, hash);
                     }
-                    else//false
+                    else
                     {
                         isHashMatch = false;
                     }
